@@ -1,0 +1,27 @@
+using System.Runtime.CompilerServices;
+using System.Windows.Forms;
+
+namespace JustTotals
+{
+    /// <summary>Text cell whose editor shows the stored text as typed, without grid formatting.</summary>
+    public sealed class RawTextCell : DataGridViewTextBoxCell
+    {
+        /// <summary>1. Start from the standard text-box setup.</summary>
+        /// <param name="rowIndex">rowIndex.</param>
+        /// <param name="initialFormattedValue">initialFormattedValue.</param>
+        /// <param name="style">style.</param>
+        public override void InitializeEditingControl(int rowIndex, object initialFormattedValue, DataGridViewCellStyle style)
+        {
+            // The base call fills the editor with the formatted value; the next step overwrites
+            // that text.
+            base.InitializeEditingControl(rowIndex, initialFormattedValue, style);
+            // 2. Replace the typed-number display with the stored string.
+            if (base.DataGridView?.EditingControl is TextBox textBox)
+            {
+                // Shows the stored value exactly as typed, so editing never works on a
+                // grid-formatted string. A null value opens an empty editor.
+                textBox.Text = base.Value?.ToString() ?? "";
+            }
+        }
+    }
+}
