@@ -86,7 +86,7 @@ public sealed class Sheet
         // Indices are deduplicated so a repeated index is neither counted twice against the
         // keep-one rule nor removed twice. They are removed in descending order so each removal
         // leaves the lower indices still pointing at their rows.
-        var rows = indices.Distinct().OrderDescending().ToArray();
+        var rows = indices.Distinct().OrderByDescending(x => x).ToArray();
         if (rows.Length >= RowCount) throw new InvalidDataException("Keep at least one row. You can clear its cells with Delete.");
         foreach (var row in rows) Rows.RemoveAt(row);
         totals.Clear();
@@ -96,7 +96,7 @@ public sealed class Sheet
     {
         // Same as rows: duplicates are dropped, and removal runs from the highest index down so
         // later indices do not shift.
-        var columns = indices.Distinct().OrderDescending().ToArray();
+        var columns = indices.Distinct().OrderByDescending(x => x).ToArray();
         if (columns.Length >= ColumnCount) throw new InvalidDataException("Keep at least one column. You can clear its cells with Delete.");
         foreach (var column in columns) {
             Headings.RemoveAt(column);
@@ -230,7 +230,7 @@ public sealed class Sheet
 public static class Delimited
 {
     public static string Line(IEnumerable<string> cells, char separator) =>
-        string.Join(separator, cells.Select(x => x.IndexOfAny(new[] { separator, '"', '\r', '\n' }) >= 0
+        string.Join(separator.ToString(), cells.Select(x => x.IndexOfAny(new[] { separator, '"', '\r', '\n' }) >= 0
             ? "\"" + x.Replace("\"", "\"\"") + "\""
             : x));
 
@@ -285,9 +285,9 @@ public static class SheetFiles
         try {
             using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             using (var writer = new StreamWriter(stream, new System.Text.UTF8Encoding(bom), 65536, true)) { writer.Write(contents); writer.Flush(); stream.Flush(true); }
-            // Overwrites any existing file. If anything fails, the finally block removes the
-            // temporary file.
-            File.Move(temporary, file, true);
+            // Replaces any existing file in one step. If anything fails, the finally block removes
+            // the temporary file.
+            if (File.Exists(file)) File.Replace(temporary, file, null); else File.Move(temporary, file);
         } finally { if (File.Exists(temporary)) File.Delete(temporary); }
     }
 }

@@ -1,6 +1,6 @@
 using System.Windows.Forms;
 
-// Standard visual-style, text-rendering and per-monitor DPI setup run at startup.
+// Standard visual-style and text-rendering setup run at startup.
 internal static class ApplicationConfiguration
 {
     public static void Initialize()
@@ -8,6 +8,5 @@ internal static class ApplicationConfiguration
         // These calls must run before any window is created.
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
     }
 }
