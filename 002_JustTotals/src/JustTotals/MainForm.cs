@@ -58,8 +58,8 @@ public sealed class MainForm : Form
         Controls.Add(menu);
         MainMenuStrip = menu;
         FormClosing += (_, e) => e.Cancel = !Run(KeepWork);
-        if (path != null) Run(() => Open(path));
-        ShowSheet();
+        // Run also fits the grid to the sheet, the new one or the one opened.
+        Run(() => { if (path != null) Open(path); });
     }
 
     private ToolStripMenuItem Item(string text, Action action) => new(text, null, (_, _) => Run(action));
