@@ -186,8 +186,7 @@ public sealed class MainForm : Form
     private bool Write(string file)
     {
         SheetFiles.Write(file, sheet.ToJson());
-        path = file;
-        changed = false;
+        Replace(sheet, file);
         return true;
     }
 
