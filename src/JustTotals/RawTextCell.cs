@@ -6,7 +6,7 @@ namespace JustTotals
     /// <summary>Text cell whose editor shows the stored text as typed, without grid formatting.</summary>
     public sealed class RawTextCell : DataGridViewTextBoxCell
     {
-        /// <summary>1. Start from the standard text-box setup.</summary>
+        /// <summary>Sets up the standard text-box editor, then gives it the stored text.</summary>
         /// <param name="rowIndex">rowIndex.</param>
         /// <param name="initialFormattedValue">initialFormattedValue.</param>
         /// <param name="style">style.</param>
@@ -15,7 +15,7 @@ namespace JustTotals
             // The base call fills the editor with the formatted value; the next step overwrites
             // that text.
             base.InitializeEditingControl(rowIndex, initialFormattedValue, style);
-            // 2. Replace the typed-number display with the stored string.
+            // Replace the typed-number display with the stored string.
             if (base.DataGridView?.EditingControl is TextBox textBox)
             {
                 // Shows the stored value exactly as typed, so editing never works on a

@@ -60,13 +60,13 @@ namespace JustTotals
                 && rowIndex == RowCount - 1
                 && columnIndex == ColumnCount - 1)
             {
-                // 2. Close the cell editor before asking for a new row.
+                // Close the cell editor before asking for a new row.
                 EndEdit();
 
-                // 3. Hand authorship of the new row to the grid's host.
+                // Hand authorship of the new row to the grid's host.
                 AddRowRequested?.Invoke();
 
-                // 4. Restart in the first cell of the new last row.
+                // Restart in the first cell of the new last row.
                 CurrentCell = this[0, RowCount - 1];
                 // Returning true stops the grid's own Tab move, which would otherwise leave the
                 // new first cell.
@@ -78,10 +78,10 @@ namespace JustTotals
             if (CurrentCell is { RowIndex: var rowIndex2 }
                 && keyData == Keys.Enter && rowIndex2 == RowCount - 1)
             {
-                // 2. Close the cell editor before changing the sheet.
+                // Close the cell editor before changing the sheet.
                 EndEdit();
 
-                // 3. Create the next row for the typist.
+                // Create the next row for the typist.
                 AddRowRequested?.Invoke();
                 return true;
             }
@@ -103,16 +103,16 @@ namespace JustTotals
                 && rowIndex == RowCount - 1
                 && (e.KeyCode == Keys.Enter || columnIndex == ColumnCount - 1))
             {
-                // 2. Put the next appended row on the first cell when Tab was the advance key.
+                // Put the next appended row on the first cell when Tab was the advance key.
                 int startingColumnIndex = e.KeyCode == Keys.Tab ? 0 : columnIndex;
 
-                // 3. Close the cell editor before asking for a new row.
+                // Close the cell editor before asking for a new row.
                 EndEdit();
 
-                // 4. Hand authorship of the new row to the grid's host.
+                // Hand authorship of the new row to the grid's host.
                 AddRowRequested?.Invoke();
 
-                // 5. Move to the chosen cell of the new last row.
+                // Move to the chosen cell of the new last row.
                 CurrentCell = this[startingColumnIndex, RowCount - 1];
                 // If the host added no row, the selected cell is on the same last row.
                 return true;
