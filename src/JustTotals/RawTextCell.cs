@@ -15,11 +15,11 @@ namespace JustTotals
             // that text.
             base.InitializeEditingControl(rowIndex, initialFormattedValue, style);
             // Replace the typed-number display with the stored string.
-            if (base.DataGridView?.EditingControl is TextBox textBox)
+            if (DataGridView?.EditingControl is TextBox textBox)
             {
                 // Shows the stored value exactly as typed, so editing never works on a
                 // grid-formatted string. A null value opens an empty editor.
-                textBox.Text = base.Value?.ToString() ?? "";
+                textBox.Text = Value?.ToString() ?? "";
             }
         }
     }
