@@ -74,8 +74,8 @@ namespace JustTotals
 
             // Enter on any column of the last row adds a row, but the current cell is left where
             // the host's new row puts it.
-            if (CurrentCell is { RowIndex: var rowIndex2 }
-                && keyData == Keys.Enter && rowIndex2 == RowCount - 1)
+            if (CurrentCell is { RowIndex: var enterRowIndex }
+                && keyData == Keys.Enter && enterRowIndex == RowCount - 1)
             {
                 // Close the cell editor before changing the sheet.
                 EndEdit();
