@@ -197,7 +197,7 @@ public sealed class Sheet
             Rows = Rows.Select(x => x.ToArray()).ToArray() };
         var text = JsonSerializer.Serialize(file, JsonOptions) + Environment.NewLine;
         // Stay within the app's 20 MB read limit so a large sheet is never saved in a form it cannot open.
-        if (System.Text.Encoding.UTF8.GetByteCount(text) > 20_000_000) throw new InvalidDataException("This spreadsheet exceeds the 20 MB file limit. Remove some cells before saving.");
+        if (System.Text.Encoding.UTF8.GetByteCount(text) > SheetFiles.MaxBytes) throw new InvalidDataException("This spreadsheet exceeds the 20 MB file limit. Remove some cells before saving.");
         return text;
     }
     public static Sheet FromJson(string text)
