@@ -241,6 +241,8 @@ namespace JustTotals.Tests
             Click("Save");
             Assert.Equal(1, doubles.Saves);
             Assert.Equal("6", SheetFiles.Open(doubles.SavePath)[0, 0]);
+            // The second save replaced the file and left no temporary file beside it.
+            Assert.Equal(new[] { doubles.SavePath }, Directory.GetFiles(folder));
         }
 
         [Fact]

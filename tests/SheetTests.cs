@@ -67,18 +67,6 @@ namespace JustTotals.Tests
         }
 
         [Fact]
-        public void WriteReplacesAnExistingFileAndLeavesNoTemporaryFile()
-        {
-            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-            var path = Path.Combine(folder, "sheet.json");
-            SheetFiles.Write(path, "first");
-            SheetFiles.Write(path, "second");
-            Assert.Equal("second", File.ReadAllText(path));
-            Assert.Equal(new[] { path }, Directory.GetFiles(folder));
-            Directory.Delete(folder, true);
-        }
-
-        [Fact]
         public void TsvReadsQuotedCellsAndLineEnds()
         {
             Assert.Equal(new[] { new[] { "a", "b\tc" }, new[] { "say \"hi\"", "x\r\ny" }, new[] { "last" } },
